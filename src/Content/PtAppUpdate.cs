@@ -692,7 +692,7 @@ namespace FenvaDex.ClientKit.Content
             int start = "https://".Length, end = start;
             // The authority ends at the first /, ? or #, or at the end of the string.
             while (end < url.Length && url[end] != '/' && url[end] != '?' && url[end] != '#') { end++; }
-            string authority = url.Substring("https://".Length, end - "https://".Length);
+            string authority = url.Substring(start, end - start);
             int colon = authority.IndexOf(':');
             string h = colon < 0 ? authority : authority.Substring(0, colon);
             if (colon >= 0)
