@@ -108,7 +108,7 @@ namespace FenvaDex.ClientKit.Data
         }
 
         /// <summary>Vị trí byte đang đọc, tính từ đầu luồng.</summary>
-        public long Position { get { return _base + (long)_pos; } }
+        public long Position { get { return _base + _pos; } }
 
         /// <summary>Độ sâu đang đọc.</summary>
         public int Depth { get { return _depth; } }
@@ -435,10 +435,9 @@ namespace FenvaDex.ClientKit.Data
         /// <summary>Đọc số nguyên; tràn int64 là lỗi. Không chấp nhận số có phần lẻ hay phần mũ.</summary>
         public long ReadLong()
         {
-            string tok;
             long v;
             bool integer;
-            tok = ReadNumberToken(out v, out integer);
+            string tok = ReadNumberToken(out v, out integer);
             // integer is false both for fractions or exponents and for integers too large for
             // long, so 1e2 and 9223372036854775808 both fail here with the token text.
             if (!integer) throw Error("cần số nguyên, gặp " + tok);
@@ -447,10 +446,9 @@ namespace FenvaDex.ClientKit.Data
 
         public double ReadDouble()
         {
-            string tok;
             long v;
             bool integer;
-            tok = ReadNumberToken(out v, out integer);
+            string tok = ReadNumberToken(out v, out integer);
             // Integers that fit in long convert directly; anything else is parsed from the token
             // text with the invariant culture, so '.' is the decimal point.
             if (integer) return v;
